@@ -10,6 +10,5 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Must run before any window exists; afterwards it throws.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

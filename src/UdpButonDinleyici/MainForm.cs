@@ -71,7 +71,7 @@ internal sealed class MainForm : Form
         var ips = _settings.DeviceIps ?? [];
         for (var i = 0; i < DeviceCount; i++)
         {
-            _txtIps[i] = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(6, 6, 6, 0), PlaceholderText = $"{i + 1}. cihaz IP", Text = i < ips.Length ? ips[i] ?? "" : "" };
+            _txtIps[i] = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(6, 6, 6, 0), Text = i < ips.Length ? ips[i] ?? "" : "" };
             _btnStates[i] = new DurumButonu();
             _tip.SetToolTip(_btnStates[i], $"{i + 1}. cihaz — henüz veri yok");
         }
@@ -368,7 +368,7 @@ internal sealed class MainForm : Form
                 // Both receive loops are started from the UI thread, so each await resumes there.
                 // HandlePacket, Log and the _listeners list are therefore only touched on that
                 // thread.
-                n = await sock.ReceiveAsync(new Memory<byte>(buffer), SocketFlags.None, ct);
+                n = await sock.ReceiveAsync(new ArraySegment<byte>(buffer), SocketFlags.None);
             }
             catch (OperationCanceledException) { break; }
             catch (ObjectDisposedException) { break; }
@@ -452,7 +452,7 @@ internal sealed class MainForm : Form
 
     private void ResetButtons()
     {
-        Array.Clear(_states);
+        Array.Clear(_states, 0, _states.Length);
         for (var i = 0; i < DeviceCount; i++)
         {
             _btnStates[i].SetDurum(null);
@@ -650,7 +650,7 @@ internal sealed class MainForm : Form
         // "ON\r\n" becomes "on".
         var end = data.Length;
         while (end > 0 && data[end - 1] is 0 or 13 or 10 or 32) end--;
-        return Lower(data[..end]);
+        return Lower(data.AsSpan(0, end).ToArray());
     }
 
     private static byte[] Lower(byte[] data)

@@ -29,8 +29,8 @@ internal static class PacketParser
         // otherwise the buffer end is used.
         int end = totalLen >= ihl + 8 && totalLen <= p.Length ? totalLen : p.Length;
 
-        src = new IPAddress(p.Slice(12, 4));
-        dst = new IPAddress(p.Slice(16, 4));
+        src = new IPAddress(p.Slice(12, 4).ToArray());
+        dst = new IPAddress(p.Slice(16, 4).ToArray());
 
         srcPort = (p[ihl] << 8) | p[ihl + 1];
         dstPort = (p[ihl + 2] << 8) | p[ihl + 3];
