@@ -54,6 +54,7 @@ internal sealed class MainForm : Form
     private CancellationTokenSource? _cts;
     private readonly bool?[] _states = new bool?[DeviceCount];
     private Dictionary<IPAddress, int> _slotByIp = [];
+    private bool _restoring;
 
     private bool IsListening => _cts is not null;
 
@@ -149,7 +150,7 @@ internal sealed class MainForm : Form
         _btnStart.Click += (_, _) => { if (!IsListening) StartListening(); else StopListening(); };
         Shown += (_, _) => { if (_chkAuto.Checked) StartListening(); };
         // Minimizing hides the window; the tray icon's double-click or menu brings it back.
-        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) Hide(); };
+        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized && !_restoring) Hide(); };
     }
 
     private static Label MakeLabel(string text) => new()
@@ -603,8 +604,12 @@ internal sealed class MainForm : Form
 
     private void ShowFromTray()
     {
+        // Mono raises Resize, still minimized, while it shows a hidden window; that one must not
+        // hide it again.
+        _restoring = true;
         if (!Visible) Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        _restoring = false;
         Activate();
     }
 
