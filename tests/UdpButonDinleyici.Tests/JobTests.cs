@@ -149,6 +149,7 @@ public class JobTests
         var tray = Get<NotifyIcon>(f, "_tray");
         Click(f);
         await Send(f, "2");
+        await Send(f, "g", from: "127.0.0.2");
         Assert.Equal("UDP Buton: 1/2 açık", tray.Text);
         await Minimize(f);
         tray.ContextMenuStrip.Items[0].PerformClick();

@@ -52,16 +52,20 @@ internal static class Ui
         var done = new TaskCompletionSource<bool>();
         Context.Post(_ =>
         {
-            var form = new MainForm();
-            form.Shown += async (_, _) =>
+            try
             {
-                Exception? error = null;
-                try { await body(form); }
-                catch (Exception ex) { error = ex; }
-                if (!form.IsDisposed) form.Close();
-                if (error is null) done.SetResult(true); else done.SetException(error);
-            };
-            form.Show();
+                var form = new MainForm();
+                form.Shown += async (_, _) =>
+                {
+                    Exception? error = null;
+                    try { await body(form); }
+                    catch (Exception ex) { error = ex; }
+                    if (!form.IsDisposed) form.Close();
+                    if (error is null) done.SetResult(true); else done.SetException(error);
+                };
+                form.Show();
+            }
+            catch (Exception ex) { done.TrySetException(ex); }
         }, null);
         Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "test body did not end");
     }
