@@ -72,6 +72,7 @@ public class JobTests
 
         Click(f);
         Assert.Equal("DİNLENİYOR", State(f));
+        Assert.False(ips[0].Enabled);
         Get<List<IDisposable>>(f, "_listeners")[0].Dispose();
         await Until(() => State(f) == "DURDURULDU", "listening to stop by itself");
         Assert.True(ips[0].Enabled);
