@@ -12,7 +12,7 @@ public class JobTests
     [Fact]
     public void Program_starts_and_listens_at_start()
     {
-        Save(null);
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
         File.WriteAllText(SettingsFile, $"{{\"Port\":{Port},\"Beep\":false,\"DeviceIps\":[\"127.0.0.1\"]}}");
         var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UdpButonDinleyici.exe");
         using var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardError = true })!;
