@@ -397,7 +397,6 @@ internal sealed class MainForm : Form
 
     private void HandlePacket(IPEndPoint from, byte[] data, IPAddress? dst)
     {
-        bool state = false;
         var received = Normalize(data);
         // Both sides are lowercased ASCII, so matching ignores letter case. A value listed in both
         // boxes counts as on, since the on list is checked first.
@@ -421,10 +420,7 @@ internal sealed class MainForm : Form
 
         // Unlisted addresses and unrecognised data are only logged; they never change a button.
         if (slot >= 0 && matched is { } m)
-        {
-            state = m;
-            ApplyState(slot, device, state);
-        }
+            ApplyState(slot, device, m);
     }
 
     private int FindSlot(IPAddress src, IPAddress? dst, out IPAddress device)
@@ -703,10 +699,7 @@ internal sealed class MainForm : Form
             // A failure while handling one packet is logged and receiving goes on.
             try
             {
-                var from = result.RemoteEndPoint;
-                var data = result.Buffer;
-
-                HandlePacket(from, data, null);
+                HandlePacket(result.RemoteEndPoint, result.Buffer, null);
             }
             catch (Exception ex)
             {
