@@ -553,9 +553,9 @@ internal sealed class MainForm : Form
                 w.Write(total * 2);
 
                 for (var i = 0; i < gap; i++) w.Write((short)0);
-                foreach (var (hz, ms2) in tones)
+                foreach (var (hz, toneMs) in tones)
                 {
-                    var count = 44100 * ms2 / 1000;
+                    var count = 44100 * toneMs / 1000;
                     for (var i = 0; i < count; i++)
                     {
                         // fade reaches 1 after 441 samples from either end; at sample 220 it is
