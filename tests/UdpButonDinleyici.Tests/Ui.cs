@@ -37,18 +37,15 @@ internal static class Ui
         Context = ready.Task.Result;
     }
 
-    /// <summary>Saves test settings: two loopback devices, no start at launch, no alerts.</summary>
-    public static void Save(Action<Settings>? setup)
+    /// <summary>
+    /// Saves test settings (two loopback devices, no start at launch, no alerts, then setup), then
+    /// shows a form on the UI thread and runs body on it.
+    /// </summary>
+    public static void Run(Action<Settings>? setup, Func<MainForm, Task> body)
     {
         var s = new Settings { Port = Port, AutoListen = false, Beep = false, BringToFront = false, DeviceIps = ["127.0.0.1", "127.0.0.2"] };
         setup?.Invoke(s);
         s.Save();
-    }
-
-    /// <summary>Saves the settings, then shows a form on the UI thread and runs body on it.</summary>
-    public static void Run(Action<Settings>? setup, Func<MainForm, Task> body)
-    {
-        Save(setup);
         var done = new TaskCompletionSource<bool>();
         Context.Post(_ =>
         {
